@@ -13,6 +13,9 @@ using Sealed;
 
 
 
+using ELicenseCondition = Sealed.Sealed.ELicenseCondition;
+using SealedEventHandler = Sealed.Sealed.SealedEventHandler;
+
 namespace Sealed {
 
     //--------------------------------------------------------------
@@ -272,7 +275,7 @@ namespace Sealed {
             form.ShowDialog();
 
             MessageWorker.EWorkerResult result = updater.WorkerResult;
-            if (result != MessageWorker.EWorkerResult.RESULT_OK) {
+            if (result != MessageWorker.EWorkerResult.OK) {
                 string errmsg = updater.ErrorMessage;
                 if (String.IsNullOrEmpty(errmsg)) {
                     // This fallback passes through tr like any other message, so it is logged in
@@ -284,7 +287,7 @@ namespace Sealed {
             }
 
             updated = updater.Updated;
-            return (result == MessageWorker.EWorkerResult.RESULT_OK);
+            return (result == MessageWorker.EWorkerResult.OK);
         }
 
         public bool CheckNeedUpdate() {	// ライセンス，ダウンロード状態によって、ダウンロードが必要かチェック
@@ -334,7 +337,7 @@ namespace Sealed {
 
             Checker.UpdateFinished += this.onUpdateFinished;
             Logger?.statementLog("start to update...");
-            Checker.UpdateActivationCode(activation_code, mail, licenseId, out offline);
+            Checker.UpdateActivationCode(activation_code, mail, licenseId, ref offline);
         }
 
         public void OfflineUpdateActivationCode(string response) {

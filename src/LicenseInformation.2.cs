@@ -4,9 +4,10 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 
 using Seal.DesignPattern;
-using Seal.Winodws.Forms;
 
 using SsSettings;
+
+using ELicenseCondition = Sealed.Sealed.ELicenseCondition;
 
 namespace Sealed {
     //--------------------------------------------------------------

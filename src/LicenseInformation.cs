@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
+using ELicenseCondition = Sealed.Sealed.ELicenseCondition;
+
 namespace Sealed
 {
     [Serializable]

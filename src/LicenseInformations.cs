@@ -12,6 +12,9 @@ using Seal.General;
 using System.Net.Http;
 using System.Text;
 
+using ELicenseCondition = Sealed.Sealed.ELicenseCondition;
+using SealedEventHandler = Sealed.Sealed.SealedEventHandler;
+
 namespace Sealed
 {
     /// <summary>

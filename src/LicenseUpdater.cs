@@ -3,7 +3,6 @@ using Seal.Slogger;
 using System.Windows.Forms;
 using System.Diagnostics;
 using Sealed;
-using Ss.Info;
 using System.Net.Http;
 using System.Security.AccessControl;
 using Seal.DesignPattern;

@@ -1,6 +1,5 @@
 using System;
 using Seal.Slogger;
-using Ss.Info;
 using Seal.STranslator;
 using System.IO;
 using Seal.Win32;

@@ -1,6 +1,5 @@
 using System;
 using Seal.Slogger;
-using Ss.Info;
 using Seal.STranslator;
 using Seal.Win32;
 
