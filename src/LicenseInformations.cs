@@ -567,7 +567,14 @@ namespace Sealed
             try
             {
                 SsActivationCode sac = new SsActivationCode(activation_code);
-                
+                if (sac.NoConnect)
+                {
+                    done = LocalEntryActivation(sac, mail_addr, user_name, oldCode);
+                    int days = 1;
+                    condition = CheckCondition(Oem, Product, CurrentVersion, ref days);
+                    return done;
+                }
+
                 ErrorMessage = null;
                 WebRequest = new XmlHttpWebRequest();
 

@@ -319,8 +319,8 @@ namespace Sealed
 		/// <returns>true:読み込めた場合/false:読み込みに失敗</returns>
 		public bool Read()
 		{
-			// Only the branch that actually loads the file can return true. A missing file or an
-			// existing License object gives false even though Condition is refreshed.
+			// Only a branch that actually loads the file can return true. A missing file gives
+			// false even though Condition is refreshed.
 			bool ret = false;
 
 			if (!File.Exists(licenseInfoFile))
@@ -332,6 +332,7 @@ namespace Sealed
 			}
 			else if (License != null)
 			{
+				ret = License.Read();
 				Condition = License.CheckCondition(Oem, Product, version, ref rest_days);
 			}
 			else
@@ -643,6 +644,7 @@ namespace Sealed
 				if (!cryptgram.Decode(activation_text, ref array))
 				{
 					Logger?.errorLog("Invalid text");
+					EntryFinished?.Invoke(this, new SealedEventArgs("Invalid text", ELicenseCondition.ELC_NOENTRY));
 					return;
 				}
 				for (int i=0;  i<size; i++)
