@@ -30,7 +30,7 @@ namespace Seal.Slogger
         {
             lock (sync)
             {
-                File.AppendAllText(FileName, line + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(FileName, line + Environment.NewLine, new UTF8Encoding(false));
                 if (new FileInfo(FileName).Length > LimitSize)
                 {
                     string[] lines = File.ReadAllLines(FileName, Encoding.UTF8);
