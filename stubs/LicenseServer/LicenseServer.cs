@@ -1,6 +1,8 @@
 // Stand-in for the maker's licence web server. Every licence request (license/bin/*.cgi) is
 // refused with "ERROR:" and a one-line reason, always. Each request is printed to the console.
-// Run: mono LicenseServer.exe http://127.0.0.1:8750/
+// Given VERSION and INSTALLER, it has that one release: check_version.cgi answers whether a
+// posted version is lower, and download/<name> serves the installer.
+// Run: mono LicenseServer.exe http://127.0.0.1:8750/ [VERSION INSTALLER]
 using System;
 using System.Collections.Specialized;
 using System.IO;
@@ -8,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web;
+using System.Xml.Linq;
 
 namespace LicenseServer
 {
@@ -15,19 +18,31 @@ namespace LicenseServer
     {
         private readonly HttpListener listener = new HttpListener();
 
-        public LicenseServer(string prefix)
+        /// <summary>
+        /// The one release, or null when there is none.
+        /// </summary>
+        public Version Release { get; set; }
+
+        /// <summary>
+        /// The release's installer file.
+        /// </summary>
+        public string Installer { get; set; }
+
+        public LicenseServer(string prefix, Version release = null, string installer = null)
         {
             listener.Prefixes.Add(prefix);
+            Release = release;
+            Installer = installer;
         }
 
         public static int Main(string[] args)
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: LicenseServer.exe http://127.0.0.1:8750/");
+                Console.Error.WriteLine("usage: LicenseServer.exe http://127.0.0.1:8750/ [VERSION INSTALLER]");
                 return 2;
             }
-            var server = new LicenseServer(args[0]);
+            var server = args.Length < 3 ? new LicenseServer(args[0]) : new LicenseServer(args[0], new Version(args[1]), Path.GetFullPath(args[2]));
             server.Start();
             Console.WriteLine("Listening on " + args[0]);
             Thread.Sleep(Timeout.Infinite);
@@ -90,12 +105,53 @@ namespace LicenseServer
             }
             Console.WriteLine(request.HttpMethod + " " + path + " fields: " + string.Join(", ", form.AllKeys));
 
+            if (request.HttpMethod == "POST" && path == "/license/bin/check_version.cgi")
+            {
+                answer(response, "text/xml", checkVersion(form["version"], request.Url.GetLeftPart(UriPartial.Authority)));
+                return;
+            }
+            if (request.HttpMethod == "GET" && Installer != null && Uri.UnescapeDataString(path) == "/download/" + Path.GetFileName(Installer))
+            {
+                byte[] bytes = File.ReadAllBytes(Installer);
+                response.ContentType = "application/octet-stream";
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                return;
+            }
             if (request.HttpMethod == "POST" && path.StartsWith("/license/bin/") && path.EndsWith(".cgi"))
             {
                 answer(response, "text/plain", "ERROR:This licence server refuses every licence request.\n");
                 return;
             }
             response.StatusCode = 404;
+        }
+
+        /// <summary>
+        /// The release as AddinVersionChecker reads it; text values are URL-encoded, as it decodes them.
+        /// </summary>
+        private string checkVersion(string posted, string root)
+        {
+            Version version;
+            if (Release == null || !Version.TryParse(posted, out version))
+            {
+                string reason = Release == null ? "No release is published" : "Invalid version: " + posted;
+                return new XElement("ProductVersionInfo", new XElement("ErrorCode", 1),
+                    new XElement("ErrorMessage", HttpUtility.UrlEncode(reason))).ToString();
+            }
+            string name = Path.GetFileName(Installer);
+            string md5;
+            using (var hash = System.Security.Cryptography.MD5.Create())
+            using (var stream = File.OpenRead(Installer))
+            {
+                md5 = BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+            }
+            return new XElement("ProductVersionInfo",
+                new XElement("ErrorCode", 0),
+                new XElement("NeedUpdate", version < Release ? 1 : 0),
+                new XElement("CurrentVersion", Release.ToString()),
+                new XElement("FileName", HttpUtility.UrlEncode(name)),
+                new XElement("MD5", md5),
+                new XElement("DownloadUrl", HttpUtility.UrlEncode(root + "/download/" + Uri.EscapeDataString(name)))).ToString();
         }
 
         private static void answer(HttpListenerResponse response, string contentType, string text)
