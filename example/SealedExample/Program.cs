@@ -14,14 +14,15 @@ namespace SealedExample
     public static class Program
     {
         private const string Usage = "usage: SealedExample.exe [--ja] check | entry CODE MAIL NAME | offline-entry TEXT | update CODE MAIL"
-            + " | offline-update TEXT | need-update | clear | code CODE MAIL | info [MESSAGE]";
+            + " | offline-update TEXT | need-update | clear | code CODE MAIL | info [MESSAGE]"
+            + " | version APP BRANCH [--periodic] | version-settings APP BRANCH";
 
         private static readonly Version ExampleVersion = new Version(1, 0, 0, 0);
 
         public static int Main(string[] args)
         {
-            bool ja = args.Contains("--ja");
-            args = args.Where(a => a != "--ja").ToArray();
+            bool ja = args.Contains("--ja"), periodic = args.Contains("--periodic");
+            args = args.Where(a => a != "--ja" && a != "--periodic").ToArray();
             if (args.Length == 0)
             {
                 Console.Error.WriteLine(Usage);
@@ -69,6 +70,15 @@ namespace SealedExample
                 case "info":
                     if (arg1 != null) checker.postInformation(arg1);
                     Console.WriteLine("Information: " + checker.peekInformation());
+                    break;
+                case "version":
+                    EVersionCheckResult result;
+                    Console.WriteLine("CheckVersion: " + checker.CheckVersion(arg1, int.Parse(arg2), periodic, out result));
+                    Console.WriteLine("Result: " + result);
+                    break;
+                case "version-settings":
+                    checker.VersionCheckSettings(arg1, int.Parse(arg2));
+                    Console.WriteLine("PeriodicFlag: " + new AddinVersionChecker(checker.getSealed(), arg1, int.Parse(arg2)).PeriodicFlag);
                     break;
                 default:
                     Console.Error.WriteLine(Usage);
