@@ -15,7 +15,7 @@ namespace Sealed.Tests
 {
     /// <summary>
     /// The licence-server stand-in on a free port of 127.0.0.1, started once before the first
-    /// SystemInformation is made.
+    /// SystemInformation is made; its one release is the running version.
     /// </summary>
     internal static class TestServer
     {
@@ -30,7 +30,9 @@ namespace Sealed.Tests
             probe.Stop();
             Prefix = "http://127.0.0.1:" + port + "/";
             Environment.SetEnvironmentVariable("SEALED_SERVER_ROOT", Prefix + "license/");
-            Server = new LicenseServer.LicenseServer(Prefix);
+            string installer = Path.Combine(Path.GetTempPath(), "SealedTestsSetup.exe");
+            File.WriteAllText(installer, "installer");
+            Server = new LicenseServer.LicenseServer(Prefix, JobTestBase.RunningVersion, installer);
             Server.Start();
         }
     }
@@ -40,7 +42,7 @@ namespace Sealed.Tests
     /// </summary>
     public abstract class JobTestBase : IDisposable
     {
-        protected static readonly Version RunningVersion = new Version(1, 0, 0, 0);
+        internal static readonly Version RunningVersion = new Version(1, 0, 0, 0);
 
         private readonly List<LicenseChecker> made = new List<LicenseChecker>();
 
