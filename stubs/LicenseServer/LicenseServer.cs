@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Xml.Linq;
+using Seal.General;
 
 namespace LicenseServer
 {
@@ -139,12 +140,7 @@ namespace LicenseServer
                     new XElement("ErrorMessage", HttpUtility.UrlEncode(reason))).ToString();
             }
             string name = Path.GetFileName(Installer);
-            string md5;
-            using (var hash = System.Security.Cryptography.MD5.Create())
-            using (var stream = File.OpenRead(Installer))
-            {
-                md5 = BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-            }
+            string md5 = Common.GetFileMD5(Installer);
             return new XElement("ProductVersionInfo",
                 new XElement("ErrorCode", 0),
                 new XElement("NeedUpdate", version < Release ? 1 : 0),
