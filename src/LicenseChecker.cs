@@ -419,7 +419,7 @@ namespace Sealed {
         }
         /// <summary>
         /// The check runs on a new thread that is joined at once, so the caller still blocks;
-        /// exceptions thrown inside the thread are not caught by this try.
+        /// exceptions thrown inside the thread are caught and logged there.
         /// </summary>
         public bool CheckVersion(string app_name, int branch, bool periodic, out EVersionCheckResult result) {
             bool rc = false;
@@ -427,8 +427,12 @@ namespace Sealed {
             try {
                 System.Threading.Thread th = new System.Threading.Thread(
                     () => {
-                        AddinVersionChecker avc = new AddinVersionChecker(this.Checker, app_name, branch);
-                        rc = avc.Check(periodic, out res_tmp);
+                        try {
+                            AddinVersionChecker avc = new AddinVersionChecker(this.Checker, app_name, branch);
+                            rc = avc.Check(periodic, out res_tmp);
+                        } catch(Exception ex) {
+                            Logger?.errorLog("Version check exception occured :" + ex.Message);
+                        }
                     }
                 );
                 th.Start();

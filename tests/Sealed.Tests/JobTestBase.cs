@@ -46,10 +46,10 @@ namespace Sealed.Tests
 
         private readonly List<LicenseChecker> made = new List<LicenseChecker>();
 
-        protected LicenseChecker NewChecker(string product)
+        protected LicenseChecker NewChecker(string product, Version version = null, Seal.Slogger.SscLogger logger = null)
         {
             Assert.NotNull(TestServer.Prefix);
-            var checker = new LicenseChecker("SealedTests", "OEM-KEY", product, "PRODUCT-KEY", RunningVersion);
+            var checker = new LicenseChecker("SealedTests", "OEM-KEY", product, "PRODUCT-KEY", version ?? RunningVersion, logger);
             made.Add(checker);
             return checker;
         }

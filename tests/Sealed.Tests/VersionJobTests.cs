@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Windows.Forms;
+using Seal.Slogger;
 using Sealed.Forms;
 using Xunit;
 
@@ -14,6 +15,20 @@ namespace Sealed.Tests
             EVersionCheckResult result;
             Assert.True(checker.CheckVersion("TestApp", 1, false, out result));
             Assert.Equal(EVersionCheckResult.NONEED_UPDATE, result);
+        }
+
+        [Fact]
+        public void J11_ExceptionInsideTheWorkerThreadIsCaughtThereAndGivesError()
+        {
+            // A two-part version makes AddinVersionChecker throw on the check's own thread. A plain
+            // program ends on an unhandled one, the test host does not: the log shows it was caught.
+            string log = System.IO.Path.GetTempFileName();
+            var checker = NewChecker("J11c", new System.Version(1, 0), new SscLogger(new SscKeepLastLimitLogFileAdapter(log, 5120L, 10240L)));
+            EVersionCheckResult result;
+            Assert.False(checker.CheckVersion("TestApp", 1, false, out result));
+            Assert.Equal(EVersionCheckResult.ERROR, result);
+            Assert.Contains("Version check exception occured", System.IO.File.ReadAllText(log));
+            System.IO.File.Delete(log);
         }
 
         [Fact]
