@@ -246,8 +246,10 @@ namespace Sealed
                 {
                     throw new InvalidOperationException("Invalid installer file name: " + filename);
                 }
-                WebClient wc = new WebClient();
-                wc.DownloadFile(downloadUrl, downloadFile);
+                using (WebClient wc = new WebClient())
+                {
+                    wc.DownloadFile(downloadUrl, downloadFile);
+                }
                 downloaded_file = downloadFile;
             }
             catch (Exception ex)
@@ -274,14 +276,14 @@ namespace Sealed
                 using (Process process = new Process())
                 {
                     process.StartInfo.FileName = downloaded_file;
-                    process.StartInfo.UseShellExecute = false;
-                    process.StartInfo.RedirectStandardOutput = true;
+                    // The shell shows the elevation prompt an installer's manifest asks for.
+                    process.StartInfo.UseShellExecute = true;
+                    process.StartInfo.RedirectStandardOutput = false;
                     process.StartInfo.RedirectStandardInput = false;
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.Arguments = null;
 
                     process.Start();
-                    var output = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                     result = (process.ExitCode == 0 ? EVersionCheckResult.NOERROR : EVersionCheckResult.EXCEPTED);
                     process.Close();
