@@ -355,7 +355,7 @@ namespace Sealed
                     );
 
                 requestState = new RequestState();
-                if (await WebRequest.Request(query_url, contents, 10000, requestState))
+                if (await WebRequest.Request(query_url, contents, Sealed.MAX_WAIT_MILLISECONDS, requestState))
                 {
                     string response = requestState.requestData.ToString();
                     using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(response)))

@@ -469,7 +469,7 @@ namespace Sealed
                         lid => this.Data.LicenseId,
                         prev => utc_tm);
                     rs = new RequestState();
-                    done = await WebRequest.Request(sysInfo.CheckUpdateURL, content, 10000, rs);
+                    done = await WebRequest.Request(sysInfo.CheckUpdateURL, content, Sealed.MAX_WAIT_MILLISECONDS, rs);
 
                     if (done)
                     {
@@ -590,7 +590,7 @@ namespace Sealed
                     old_code => oldCode == null ? "" : oldCode,
                     master => 0);
                 rs = new RequestState();
-                done = await WebRequest.Request(sysInfo.EntryLicenseURL, content, 10000, rs);
+                done = await WebRequest.Request(sysInfo.EntryLicenseURL, content, Sealed.MAX_WAIT_MILLISECONDS, rs);
 
                 if (!done)
                 {
@@ -824,7 +824,7 @@ namespace Sealed
                     lid => licenseId,
                     prev => utc_tm);
                 rs = new RequestState();
-                done = await WebRequest.Request(sysInfo.UpdateLicenseURL, content, 10000, rs);
+                done = await WebRequest.Request(sysInfo.UpdateLicenseURL, content, Sealed.MAX_WAIT_MILLISECONDS, rs);
 
                 if (done)
                 {
