@@ -313,7 +313,7 @@ namespace Sealed
                     process.StartInfo.Arguments = "/i \"" + downloaded_file + "\"";
 
                     process.Start();
-                    var output = process.StandardOutput.ReadToEnd();
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                     result = (process.ExitCode == 0 ? EVersionCheckResult.NOERROR : EVersionCheckResult.EXCEPTED);
                     process.Close();
@@ -360,7 +360,6 @@ namespace Sealed
                     string response = requestState.requestData.ToString();
                     using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(response)))
                     {
-                        var xs = new XmlSerializer(typeof(ProductVersionInfo));
                         if (tryDeserialize(this, ms))
                         {
                             if (ProductVersionInformation.ErrorCode != 0)
@@ -436,7 +435,7 @@ namespace Sealed
                         var key = ((XmlNode)elem).InnerText;
                         int error_code = 0;
                         int.TryParse(key, out error_code);
-                        ProductVersionInformation.ErrorCode = (int)error_code;
+                        ProductVersionInformation.ErrorCode = error_code;
                         break;
                     }
                 }
@@ -446,7 +445,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.ErrorMessage = (string)key;
+                        ProductVersionInformation.ErrorMessage = key;
                         break;
                     }
                 }
@@ -471,7 +470,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var current_version = ((XmlNode)elem).InnerText;
-                        ProductVersionInformation.CurrentVersion = (string)current_version;
+                        ProductVersionInformation.CurrentVersion = current_version;
                         break;
                     }
                 }
@@ -481,7 +480,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = ((XmlNode)elem).InnerText;
-                        ProductVersionInformation.CurrentPublished = (string)key;
+                        ProductVersionInformation.CurrentPublished = key;
                         break;
                     }
                 }
@@ -491,7 +490,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.CurrentHelp = (string)key;
+                        ProductVersionInformation.CurrentHelp = key;
                         break;
                     }
                 }
@@ -501,7 +500,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.CurrentUrl = (string)key;
+                        ProductVersionInformation.CurrentUrl = key;
                         break;
                     }
                 }
@@ -512,7 +511,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.BranchInformation = (string)key;
+                        ProductVersionInformation.BranchInformation = key;
                         break;
                     }
                 }
@@ -524,7 +523,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.FileName = (string)key;
+                        ProductVersionInformation.FileName = key;
                         break;
                     }
                 }
@@ -536,7 +535,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.MD5 = (string)key;
+                        ProductVersionInformation.MD5 = key;
                         break;
                     }
                 }
@@ -548,7 +547,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.Url = (string)key;
+                        ProductVersionInformation.Url = key;
                         break;
                     }
                 }
@@ -558,7 +557,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.Information = (string)key;
+                        ProductVersionInformation.Information = key;
                         break;
                     }
                 }
@@ -568,7 +567,7 @@ namespace Sealed
                     foreach (var elem in elems)
                     {
                         var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.DownloadUrl = (string)key;
+                        ProductVersionInformation.DownloadUrl = key;
                         break;
                     }
                 }
@@ -696,8 +695,7 @@ namespace Sealed
             }
             try
             {
-                var proxy = WebRequest.GetSystemWebProxy();
-                webRequest.Proxy = proxy;
+                webRequest.Proxy = WebRequest.GetSystemWebProxy();
 
                 webRequest.Timeout = timeout;
                 webRequest.Method = "POST";
@@ -716,8 +714,7 @@ namespace Sealed
                 }
 
                 response.response = webRequest.GetResponse() as HttpWebResponse;
-                Encoding uft8 = Encoding.UTF8;
-                using (StreamReader sr = new StreamReader(response.response.GetResponseStream(), uft8))
+                using (StreamReader sr = new StreamReader(response.response.GetResponseStream(), Encoding.UTF8))
                 {
                     response.requestData.Append(sr.ReadToEnd());
                 }
