@@ -14,9 +14,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J1_CheckOnFreshProductIsNotEnabled()
+        public void CheckOnFreshProductIsNotEnabled()
         {
-            var checker = NewChecker("J1");
+            var checker = NewChecker("Check");
             ELicenseCondition? initialized = null, changed = null;
             checker.Initialized += (s, e) => initialized = e.Condition;
             checker.ConditionChanged += (s, e) => changed = e.Condition;
@@ -31,9 +31,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J2_EntryEndsWithTheServersRefusal()
+        public void EntryEndsWithTheServersRefusal()
         {
-            var checker = NewChecker("J2");
+            var checker = NewChecker("Entry");
             var e = Finish<SealedEventArgs>(h => checker.EntryFinished += (s, a) => h(a),
                 () => checker.EntryActivationCode("ABCD-EFGH-JKLM-NPQR-STU", "user@example.com", "Test User", null));
             Assert.Equal("This licence server refuses every licence request.", e.Message);
@@ -43,9 +43,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J2_NoConnectCodeIsEnteredLocallyWithoutARequest()
+        public void NoConnectCodeIsEnteredLocallyWithoutARequest()
         {
-            var checker = NewChecker("J2b");
+            var checker = NewChecker("NoConnectEntry");
             // Its NoConnect bit is set, but it is not a valid code.
             var e = Finish<SealedEventArgs>(h => checker.EntryFinished += (s, a) => h(a),
                 () => checker.EntryActivationCode("4444-4444-4444-4444-444", "user@example.com", "Test User", null));
@@ -54,25 +54,25 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J3_OfflineEntryStoresTheLicenceEncrypted()
+        public void OfflineEntryStoresTheLicenceEncrypted()
         {
-            var checker = NewChecker("J3");
+            var checker = NewChecker("OfflineEntry");
             var e = Finish<SealedEventArgs>(h => checker.EntryFinished += (s, a) => h(a),
                 () => checker.OfflineEntryActivationCode(OfflineText()));
             Assert.Equal("", e.Message);
             Assert.Equal(ELicenseCondition.ELC_NOENTRY, e.Condition);
             Assert.DoesNotContain("INVALID-CODE", Encoding.UTF8.GetString(File.ReadAllBytes(LicenseFile(checker))));
 
-            var again = NewChecker("J3");
+            var again = NewChecker("OfflineEntry");
             Assert.True(again.getSealed().Read());
             Assert.Equal("INVALID-CODE", again.getSealed().getActivationCode());
             Assert.Equal(ELicenseCondition.ELC_NOENTRY, again.getSealed().CheckLicense());
         }
 
         [Fact]
-        public void J3_OfflineEntryOfTextOutsideTheAlphabetEndsWithInvalidText()
+        public void OfflineEntryOfTextOutsideTheAlphabetEndsWithInvalidText()
         {
-            var checker = NewChecker("J3b");
+            var checker = NewChecker("OfflineEntryBadText");
             var e = Finish<SealedEventArgs>(h => checker.EntryFinished += (s, a) => h(a),
                 () => checker.OfflineEntryActivationCode("0123456B"));
             Assert.Equal("Invalid text", e.Message);
@@ -80,9 +80,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J4_UpdateWithEmptyCodeFails()
+        public void UpdateWithEmptyCodeFails()
         {
-            var checker = NewChecker("J4");
+            var checker = NewChecker("Update");
             var e = Finish<SealedEventArgs>(h => checker.UpdateFinished += (s, a) => h(a),
                 () => checker.UpdateActivationCode("", "user@example.com"));
             Assert.Equal("To update license failed", e.Message);
@@ -90,9 +90,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J5_OfflineUpdateReplacesTheStoredLicence()
+        public void OfflineUpdateReplacesTheStoredLicence()
         {
-            var checker = NewChecker("J5");
+            var checker = NewChecker("OfflineUpdate");
             var e = Finish<SealedEventArgs>(h => checker.UpdateFinished += (s, a) => h(a),
                 () => checker.OfflineUpdateActivationCode(OfflineText(enabled: false)));
             Assert.Equal("", e.Message);
@@ -102,13 +102,13 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J6_NeedUpdateAsksTheServerAndEndsWithItsRefusal()
+        public void NeedUpdateAsksTheServerAndEndsWithItsRefusal()
         {
-            var checker = NewChecker("J6");
+            var checker = NewChecker("NeedUpdate");
             Finish<SealedEventArgs>(h => checker.EntryFinished += (s, a) => h(a),
                 () => checker.OfflineEntryActivationCode(OfflineText()));
 
-            var again = NewChecker("J6");
+            var again = NewChecker("NeedUpdate");
             Assert.True(again.getSealed().Read());
             var e = Finish<CheckNeedUpdateEventArgs>(h => again.CheckNeedUpdateFinished += (s, a) => h(a),
                 () => again.CheckNeedUpdate());
@@ -117,9 +117,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J7_ClearRemovesTheStoredLicence()
+        public void ClearRemovesTheStoredLicence()
         {
-            var checker = NewChecker("J7");
+            var checker = NewChecker("Clear");
             Finish<SealedEventArgs>(h => checker.EntryFinished += (s, a) => h(a),
                 () => checker.OfflineEntryActivationCode(OfflineText()));
             Assert.True(File.Exists(LicenseFile(checker)));
@@ -130,29 +130,29 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J8_MalformedCodeDoesNotPassTheCheck()
+        public void MalformedCodeDoesNotPassTheCheck()
         {
-            var checker = NewChecker("J8");
+            var checker = NewChecker("CodeString");
             Assert.False(checker.CheckActivationCodeString("ABCD-EFGH-JKLM-NPQR-STU", "user@example.com"));
             Assert.False(checker.CheckActivationCodeString("0000-0000-0000-0000-000", ""));
         }
 
         [Fact]
-        public void J9_PostedInformationIsPeekedAndKept()
+        public void PostedInformationIsPeekedAndKept()
         {
-            var checker = NewChecker("J9");
+            var checker = NewChecker("Information");
             string changed = null;
             checker.InformationChanged += (s, e) => changed = e.Message;
             checker.postInformation("first notice");
             checker.postInformation("second notice");
             Assert.Equal("second notice", changed);
-            Assert.Equal("second notice", NewChecker("J9").peekInformation());
+            Assert.Equal("second notice", NewChecker("Information").peekInformation());
         }
 
         [Fact]
-        public void J10_JapaneseTranslatorTranslatesTheNotice()
+        public void JapaneseTranslatorTranslatesTheNotice()
         {
-            var checker = NewChecker("J10");
+            var checker = NewChecker("Japanese");
             checker.setTranslator(new XmlTranslator());
             Finish<SealedEventArgs>(h => checker.EntryFinished += (s, a) => h(a),
                 () => checker.OfflineEntryActivationCode(OfflineText()));

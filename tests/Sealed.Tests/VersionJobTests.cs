@@ -9,21 +9,21 @@ namespace Sealed.Tests
     public class VersionJobTests : JobTestBase
     {
         [Fact]
-        public void J11_ReleaseEqualToTheRunningVersionNeedsNoUpdate()
+        public void ReleaseEqualToTheRunningVersionNeedsNoUpdate()
         {
-            var checker = NewChecker("J11");
+            var checker = NewChecker("Version");
             EVersionCheckResult result;
             Assert.True(checker.CheckVersion("TestApp", 1, false, out result));
             Assert.Equal(EVersionCheckResult.NONEED_UPDATE, result);
         }
 
         [Fact]
-        public void J11_ExceptionInsideTheWorkerThreadIsCaughtThereAndGivesError()
+        public void ExceptionInsideTheWorkerThreadIsCaughtThereAndGivesError()
         {
             // A two-part version makes AddinVersionChecker throw on the check's own thread. A plain
             // program ends on an unhandled one, the test host does not: the log shows it was caught.
             string log = System.IO.Path.GetTempFileName();
-            var checker = NewChecker("J11c", new System.Version(1, 0), new SscLogger(new SscKeepLastLimitLogFileAdapter(log, 5120L, 10240L)));
+            var checker = NewChecker("VersionThread", new System.Version(1, 0), new SscLogger(new SscKeepLastLimitLogFileAdapter(log, 5120L, 10240L)));
             EVersionCheckResult result;
             Assert.False(checker.CheckVersion("TestApp", 1, false, out result));
             Assert.Equal(EVersionCheckResult.ERROR, result);
@@ -32,9 +32,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J11_StoppedServerGivesErrorWhileADisabledPeriodicCheckAsksNothing()
+        public void StoppedServerGivesErrorWhileADisabledPeriodicCheckAsksNothing()
         {
-            var checker = NewChecker("J11b");
+            var checker = NewChecker("VersionStopped");
             new AddinVersionChecker(checker.getSealed(), "TestApp", 1).PeriodicFlag = false;
             TestServer.Server.Stop();
             try
@@ -52,9 +52,9 @@ namespace Sealed.Tests
         }
 
         [Fact]
-        public void J12_SettingsDialogOkStoresTheFlag()
+        public void SettingsDialogOkStoresTheFlag()
         {
-            var checker = NewChecker("J12");
+            var checker = NewChecker("VersionSettings");
             Assert.True(new AddinVersionChecker(checker.getSealed(), "TestApp", 1).PeriodicFlag);
             using (var timer = new Timer { Interval = 50 })
             {
