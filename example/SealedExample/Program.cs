@@ -1,4 +1,4 @@
-// The start: does an add-in's part of one licence job a run, and prints what came back.
+// An example add-in: does its part of one licence job a run, and prints what came back.
 using System;
 using System.Diagnostics;
 using System.IO;
