@@ -640,8 +640,8 @@ namespace Sealed
 				// The buffer is sized from the text length, and zero bytes become spaces (0x20)
 				// before UTF-8 decoding, so the text has no embedded NULs.
 				int size = cryptgram.DecodeRequire(activation_text.Length);
-				byte[] array = new byte[size];
-				if (!cryptgram.Decode(activation_text, ref array))
+				byte[] decoded = new byte[size];
+				if (!cryptgram.Decode(activation_text, ref decoded))
 				{
 					Logger?.errorLog("Invalid text");
 					EntryFinished?.Invoke(this, new SealedEventArgs("Invalid text", ELicenseCondition.ELC_NOENTRY));
@@ -649,16 +649,16 @@ namespace Sealed
 				}
 				for (int i=0;  i<size; i++)
 				{
-					if (array[i] == 0)
-						array[i] = 0x20;
+					if (decoded[i] == 0)
+						decoded[i] = 0x20;
 				}
-				string jsonText = Encoding.UTF8.GetString(array);
+				string xmlText = Encoding.UTF8.GetString(decoded);
 
 				// Subscribe before parsing, because the entry result may be raised from inside
 				// OfflineEntryActivationCode.
 				License.EntryFinished += onEntryFinished;
 
-				if (! License.OfflineEntryActivationCode(jsonText))
+				if (! License.OfflineEntryActivationCode(xmlText))
 				{
 					Logger?.errorLog("Cannot analyze activation text!");
 					return;
@@ -798,8 +798,8 @@ namespace Sealed
 				Logger?.debugLog("start to try offline update ac");
 
 				int size = cryptgram.DecodeRequire(activation_text.Length);
-				byte[] array = new byte[size];
-				if (!cryptgram.Decode(activation_text, ref array))
+				byte[] decoded = new byte[size];
+				if (!cryptgram.Decode(activation_text, ref decoded))
 				{
 					Logger?.errorLog("Invalid text");
 					UpdateFinished?.Invoke(this, new SealedEventArgs("Invalid text", ELicenseCondition.ELC_NOENTRY));
@@ -807,14 +807,14 @@ namespace Sealed
 				}
 				for (int i = 0; i < size; i++)
 				{
-					if (array[i] == 0)
-						array[i] = 0x20;
+					if (decoded[i] == 0)
+						decoded[i] = 0x20;
 				}
-				string jsonText = Encoding.UTF8.GetString(array);
+				string xmlText = Encoding.UTF8.GetString(decoded);
 
 				License.UpdateFinished += onUpdateFinished;
 
-				if (!License.OfflineUpdateActivationCode(jsonText))
+				if (!License.OfflineUpdateActivationCode(xmlText))
 				{
 					Logger?.errorLog("Cannot analyze activation text!");
 					return;
