@@ -432,9 +432,9 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = ((XmlNode)elem).InnerText;
+                        var txt = ((XmlNode)elem).InnerText;
                         int error_code = 0;
-                        int.TryParse(key, out error_code);
+                        int.TryParse(txt, out error_code);
                         ProductVersionInformation.ErrorCode = error_code;
                         break;
                     }
@@ -444,8 +444,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.ErrorMessage = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.ErrorMessage = txt;
                         break;
                     }
                 }
@@ -456,8 +456,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = ((XmlNode)elem).InnerText;
-                        int.TryParse(key, out number);
+                        var txt = ((XmlNode)elem).InnerText;
+                        int.TryParse(txt, out number);
                         ProductVersionInformation.NeedUpdate = (number == 0 ? false : true);
                         break;
                     }
@@ -479,8 +479,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = ((XmlNode)elem).InnerText;
-                        ProductVersionInformation.CurrentPublished = key;
+                        var txt = ((XmlNode)elem).InnerText;
+                        ProductVersionInformation.CurrentPublished = txt;
                         break;
                     }
                 }
@@ -489,8 +489,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.CurrentHelp = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.CurrentHelp = txt;
                         break;
                     }
                 }
@@ -499,8 +499,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.CurrentUrl = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.CurrentUrl = txt;
                         break;
                     }
                 }
@@ -510,8 +510,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.BranchInformation = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.BranchInformation = txt;
                         break;
                     }
                 }
@@ -522,8 +522,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.FileName = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.FileName = txt;
                         break;
                     }
                 }
@@ -534,8 +534,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.MD5 = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.MD5 = txt;
                         break;
                     }
                 }
@@ -546,8 +546,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.Url = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.Url = txt;
                         break;
                     }
                 }
@@ -556,8 +556,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.Information = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.Information = txt;
                         break;
                     }
                 }
@@ -566,8 +566,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
-                        ProductVersionInformation.DownloadUrl = key;
+                        var txt = HttpUtility.UrlDecode(((XmlNode)elem).InnerText);
+                        ProductVersionInformation.DownloadUrl = txt;
                         break;
                     }
                 }
@@ -577,8 +577,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = ((XmlNode)elem).InnerText;
-                        int.TryParse(key, out number);
+                        var txt = ((XmlNode)elem).InnerText;
+                        int.TryParse(txt, out number);
                         ProductVersionInformation.VersionId = number;
                         break;
                     }
@@ -589,8 +589,8 @@ namespace Sealed
                 {
                     foreach (var elem in elems)
                     {
-                        var key = ((XmlNode)elem).InnerText;
-                        int.TryParse(key, out number);
+                        var txt = ((XmlNode)elem).InnerText;
+                        int.TryParse(txt, out number);
                         ProductVersionInformation.Branch = number;
                         break;
                     }
